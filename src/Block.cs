@@ -173,6 +173,11 @@ namespace NXT.VB
             return 1;
         }
 
+        public unsafe int getRotationCount()
+        {
+            return lCommunication->getRotationCount(lPort);
+        }
+
         /// <summary>
         /// Destructs and frees the link pointer handed in by setCommunication. Block.setMotor
         /// passes the Block's own pointer.
