@@ -18,29 +18,36 @@ namespace NXT.VB
         {
             Dictionary<int, int> lLightOff = new Dictionary<int, int>();
             lSensorMapping = new Dictionary<int, Dictionary<int, int>>();
-            // Every Add goes into this one dictionary, and every sensor type is mapped to that
-            // same instance. So getSensorMapping returns all eleven entries whichever listed type
-            // is asked for.
             lLightOff.Add(5, 128);
             lSensorMapping.Add(800, lLightOff);
+            lLightOff = new Dictionary<int, int>();
             lLightOff.Add(6, 128);
             lSensorMapping.Add(801, lLightOff);
+            lLightOff = new Dictionary<int, int>();
             lLightOff.Add(1, 32);
             lSensorMapping.Add(802, lLightOff);
+            lLightOff = new Dictionary<int, int>();
             lLightOff.Add(7, 128);
             lSensorMapping.Add(803, lLightOff);
+            lLightOff = new Dictionary<int, int>();
             lLightOff.Add(8, 128);
             lSensorMapping.Add(804, lLightOff);
+            lLightOff = new Dictionary<int, int>();
             lLightOff.Add(11, 0);
             lSensorMapping.Add(805, lLightOff);
+            lLightOff = new Dictionary<int, int>();
             lLightOff.Add(13, 128);
             lSensorMapping.Add(806, lLightOff);
+            lLightOff = new Dictionary<int, int>();
             lLightOff.Add(14, 128);
             lSensorMapping.Add(807, lLightOff);
+            lLightOff = new Dictionary<int, int>();
             lLightOff.Add(15, 128);
             lSensorMapping.Add(808, lLightOff);
+            lLightOff = new Dictionary<int, int>();
             lLightOff.Add(16, 128);
             lSensorMapping.Add(809, lLightOff);
+            lLightOff = new Dictionary<int, int>();
             lLightOff.Add(17, 128);
             lSensorMapping.Add(810, lLightOff);
             // -1 marks "not set". Block.setSensor refuses a sensor whose type is still -1.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using NXT.VB;
 using Xunit;
@@ -60,6 +61,78 @@ namespace NXT.VB.Tests
             Block lBlock = connected();
             lBlock.setName("Robo");
             Assert.True(lBlock.connectBluetooth("Robo"));
+        }
+
+        [Fact]
+        public void sensorsReadTheirPorts()
+        {
+            Block lBlock = connected();
+            Sensor lLight = new Sensor();
+            lLight.setSensorType(800);
+            Assert.Equal(1, lBlock.setSensor(lLight, 0));
+            Sensor lTouch = new Sensor();
+            lTouch.setSensorType(802);
+            lBlock.setSensor(lTouch, 1);
+            Sensor lUltrasonic = new Sensor();
+            lUltrasonic.setSensorType(805);
+            lBlock.setSensor(lUltrasonic, 3);
+            Assert.Equal(400 * 100 / 1023, lBlock.readSensor(0));
+            Assert.Equal(1, lBlock.readSensor(1));
+            Assert.Equal(42, lBlock.readSensor(3));
+            Assert.Same(lTouch, lBlock.getSensor(1));
+        }
+
+        [Fact]
+        public void setSensorRefusesAnUnsetTypeATakenPortAndAPortTheBrickLacks()
+        {
+            Block lBlock = connected();
+            Assert.Equal(-1, lBlock.setSensor(new Sensor(), 0));
+            Sensor lFirst = new Sensor();
+            lFirst.setSensorType(802);
+            lBlock.setSensor(lFirst, 0);
+            Sensor lSecond = new Sensor();
+            lSecond.setSensorType(802);
+            Assert.Equal(-1, lBlock.setSensor(lSecond, 0));
+            Assert.Equal(-1, lBlock.setSensor(lSecond, 7));
+            Assert.Equal(-1, lSecond.setSensorType(811));
+        }
+
+        [Fact]
+        public void readSensorOfAnEmptyOrRemovedPortIsMinusOne()
+        {
+            Block lBlock = connected();
+            Assert.Equal(-1, lBlock.readSensor(2));
+            Sensor lSensor = new Sensor();
+            lSensor.setSensorType(800);
+            lBlock.setSensor(lSensor, 2);
+            Assert.Equal(1, lBlock.remSensor(2));
+            Assert.Equal(-1, lBlock.readSensor(2));
+            Assert.Null(lBlock.getSensor(2));
+        }
+
+        [Fact]
+        public void lightAndColorReachTheBrick()
+        {
+            Brick lBrick = start("NXT");
+            Block lBlock = new Block();
+            lBlock.connect();
+            Sensor lSensor = new Sensor();
+            lSensor.setSensorType(800);
+            lBlock.setSensor(lSensor, 0);
+            lSensor.disableLight();
+            Assert.Equal(6, lBrick.getSensorType(0));
+            lSensor.enableLight();
+            Assert.Equal(5, lBrick.getSensorType(0));
+            lSensor.changeColor(807);
+            Assert.Equal(14, lBrick.getSensorType(0));
+        }
+
+        [Fact]
+        public void getSensorMappingGivesOneEntryForAType()
+        {
+            Sensor lSensor = new Sensor();
+            Assert.Equal(new Dictionary<int, int> { { 1, 32 } }, lSensor.getSensorMapping(802));
+            Assert.Null(lSensor.getSensorMapping(799));
         }
     }
 }
