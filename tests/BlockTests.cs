@@ -134,5 +134,28 @@ namespace NXT.VB.Tests
             Assert.Equal(new Dictionary<int, int> { { 1, 32 } }, lSensor.getSensorMapping(802));
             Assert.Null(lSensor.getSensorMapping(799));
         }
+
+        [Fact]
+        public void motorsGiveTheirRotationCounts()
+        {
+            Block lBlock = connected();
+            Assert.Equal(1, lBlock.setMotor(new Motor(), 0));
+            lBlock.setMotor(new Motor(), 1);
+            Assert.Equal(360, lBlock.getRotationCount(0));
+            Assert.Equal(-90, lBlock.getRotationCount(1));
+        }
+
+        [Fact]
+        public void aMissingOrRemovedMotorIsMinusOneAndATakenPortIsRefused()
+        {
+            Block lBlock = connected();
+            Assert.Equal(-1, lBlock.getRotationCount(2));
+            Motor lMotor = new Motor();
+            lBlock.setMotor(lMotor, 2);
+            Assert.Equal(-1, lBlock.setMotor(new Motor(), 2));
+            Assert.Same(lMotor, lBlock.getMotor(2));
+            Assert.Equal(1, lBlock.remMotor(2));
+            Assert.Equal(-1, lBlock.getRotationCount(2));
+        }
     }
 }
