@@ -62,7 +62,6 @@ namespace NXT.VB
             if (lComm != null)
             {
                 lComm->Destruct();
-                Marshal.FreeHGlobal((IntPtr)lComm);
             }
             IDisposable dispose = lSensorMapping as IDisposable;
             if (dispose != null)
@@ -186,8 +185,8 @@ namespace NXT.VB
         }
 
         /// <summary>
-        /// Destructs and frees the link pointer handed in by setCommunication. Block.setMotor
-        /// passes the Block's own pointer.
+        /// Destructs, which closes, the link handed in by setCommunication. Block.setMotor
+        /// passes the Block's own pointer, which the Block keeps.
         /// </summary>
         protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
@@ -197,7 +196,6 @@ namespace NXT.VB
                 if (lComm != null)
                 {
                     lComm->Destruct();
-                    Marshal.FreeHGlobal((IntPtr)lComm);
                 }
             }
         }

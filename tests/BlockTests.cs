@@ -157,5 +157,24 @@ namespace NXT.VB.Tests
             Assert.Equal(1, lBlock.remMotor(2));
             Assert.Equal(-1, lBlock.getRotationCount(2));
         }
+
+        [Fact]
+        public void disposingTheSensorsAndMotorsOfOneBlockLeavesItsLink()
+        {
+            Block lBlock = connected();
+            Sensor lLight = new Sensor();
+            lLight.setSensorType(800);
+            lBlock.setSensor(lLight, 0);
+            Sensor lTouch = new Sensor();
+            lTouch.setSensorType(802);
+            lBlock.setSensor(lTouch, 1);
+            Motor lMotor = new Motor();
+            lBlock.setMotor(lMotor, 0);
+            lLight.Dispose();
+            lTouch.Dispose();
+            lMotor.Dispose();
+            lBlock.Dispose();
+            Assert.True(lBlock.connect());
+        }
     }
 }
