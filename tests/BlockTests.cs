@@ -28,6 +28,14 @@ namespace NXT.VB.Tests
             return lBlock;
         }
 
+        private static Sensor attach(Block vBlock, int vSensorType, int vPort)
+        {
+            Sensor lSensor = new Sensor();
+            lSensor.setSensorType(vSensorType);
+            Assert.Equal(1, vBlock.setSensor(lSensor, vPort));
+            return lSensor;
+        }
+
         [Fact]
         public void connectsAndDisconnects()
         {
@@ -67,15 +75,9 @@ namespace NXT.VB.Tests
         public void sensorsReadTheirPorts()
         {
             Block lBlock = connected();
-            Sensor lLight = new Sensor();
-            lLight.setSensorType(800);
-            Assert.Equal(1, lBlock.setSensor(lLight, 0));
-            Sensor lTouch = new Sensor();
-            lTouch.setSensorType(802);
-            lBlock.setSensor(lTouch, 1);
-            Sensor lUltrasonic = new Sensor();
-            lUltrasonic.setSensorType(805);
-            lBlock.setSensor(lUltrasonic, 3);
+            attach(lBlock, 800, 0);
+            Sensor lTouch = attach(lBlock, 802, 1);
+            attach(lBlock, 805, 3);
             Assert.Equal(400 * 100 / 1023, lBlock.readSensor(0));
             Assert.Equal(1, lBlock.readSensor(1));
             Assert.Equal(42, lBlock.readSensor(3));
@@ -87,9 +89,7 @@ namespace NXT.VB.Tests
         {
             Block lBlock = connected();
             Assert.Equal(-1, lBlock.setSensor(new Sensor(), 0));
-            Sensor lFirst = new Sensor();
-            lFirst.setSensorType(802);
-            lBlock.setSensor(lFirst, 0);
+            attach(lBlock, 802, 0);
             Sensor lSecond = new Sensor();
             lSecond.setSensorType(802);
             Assert.Equal(-1, lBlock.setSensor(lSecond, 0));
@@ -102,9 +102,7 @@ namespace NXT.VB.Tests
         {
             Block lBlock = connected();
             Assert.Equal(-1, lBlock.readSensor(2));
-            Sensor lSensor = new Sensor();
-            lSensor.setSensorType(800);
-            lBlock.setSensor(lSensor, 2);
+            attach(lBlock, 800, 2);
             Assert.Equal(1, lBlock.remSensor(2));
             Assert.Equal(-1, lBlock.readSensor(2));
             Assert.Null(lBlock.getSensor(2));
@@ -116,9 +114,7 @@ namespace NXT.VB.Tests
             Brick lBrick = start("NXT");
             Block lBlock = new Block();
             lBlock.connect();
-            Sensor lSensor = new Sensor();
-            lSensor.setSensorType(800);
-            lBlock.setSensor(lSensor, 0);
+            Sensor lSensor = attach(lBlock, 800, 0);
             lSensor.disableLight();
             Assert.Equal(6, lBrick.getSensorType(0));
             lSensor.enableLight();
@@ -162,12 +158,8 @@ namespace NXT.VB.Tests
         public void disposingTheSensorsAndMotorsOfOneBlockLeavesItsLink()
         {
             Block lBlock = connected();
-            Sensor lLight = new Sensor();
-            lLight.setSensorType(800);
-            lBlock.setSensor(lLight, 0);
-            Sensor lTouch = new Sensor();
-            lTouch.setSensorType(802);
-            lBlock.setSensor(lTouch, 1);
+            Sensor lLight = attach(lBlock, 800, 0);
+            Sensor lTouch = attach(lBlock, 802, 1);
             Motor lMotor = new Motor();
             lBlock.setMotor(lMotor, 0);
             lLight.Dispose();
