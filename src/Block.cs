@@ -251,11 +251,17 @@ namespace NXT.VB
         }
 
         /// <summary>
-        /// Disposes the maps only if they implement IDisposable. The sensors, motors and link
-        /// pointer are not disposed here.
+        /// Destructs, which closes, the link, and disposes the maps only if they implement
+        /// IDisposable. The sensors and motors are not disposed here; they keep the link pointer,
+        /// so its memory stays.
         /// </summary>
-        private void Destroy()
+        private unsafe void Destroy()
         {
+            SerialCommunication* lComm = lCommunication;
+            if (lComm != null)
+            {
+                lComm->Destruct();
+            }
             IDisposable dispose1 = lSensorMap as IDisposable;
             if (dispose1 != null)
             {
@@ -282,7 +288,9 @@ namespace NXT.VB
             // The string is copied to unmanaged ANSI memory because the native side takes an 8-bit
             // char pointer.
             IntPtr lNamePtr = Marshal.StringToHGlobalAnsi(vName);
-            return lCommunication->connectBluetooth((sbyte*)(void*)lNamePtr);
+            bool lResult = lCommunication->connectBluetooth((sbyte*)(void*)lNamePtr);
+            Marshal.FreeHGlobal(lNamePtr);
+            return lResult;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -410,6 +418,7 @@ namespace NXT.VB
             // Uses the same ANSI conversion as connectBluetooth.
             IntPtr lNamePtr = Marshal.StringToHGlobalAnsi(vName);
             lCommunication->setName((sbyte*)(void*)lNamePtr);
+            Marshal.FreeHGlobal(lNamePtr);
         }
 
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)

@@ -155,7 +155,7 @@ namespace NXT.VB.Tests
         }
 
         [Fact]
-        public void disposingTheSensorsAndMotorsOfOneBlockLeavesItsLink()
+        public void disposingTheSensorsAndMotorsOfOneBlockLeavesItsLinkAndDisposingItClosesIt()
         {
             Block lBlock = connected();
             Sensor lLight = attach(lBlock, 800, 0);
@@ -167,6 +167,8 @@ namespace NXT.VB.Tests
             lMotor.Dispose();
             lBlock.Dispose();
             Assert.True(lBlock.connect());
+            lBlock.Dispose();
+            Assert.Equal(-1, lBlock.getRotationCount(0));
         }
     }
 }
