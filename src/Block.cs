@@ -288,7 +288,7 @@ namespace NXT.VB
             // The string is copied to unmanaged ANSI memory because the native side takes an 8-bit
             // char pointer.
             IntPtr lNamePtr = Marshal.StringToHGlobalAnsi(vName);
-            bool lResult = lCommunication->connectBluetooth((sbyte*)(void*)lNamePtr);
+            bool lResult = lCommunication->connectBluetooth((sbyte*)lNamePtr);
             Marshal.FreeHGlobal(lNamePtr);
             return lResult;
         }
@@ -417,7 +417,7 @@ namespace NXT.VB
         {
             // Uses the same ANSI conversion as connectBluetooth.
             IntPtr lNamePtr = Marshal.StringToHGlobalAnsi(vName);
-            lCommunication->setName((sbyte*)(void*)lNamePtr);
+            lCommunication->setName((sbyte*)lNamePtr);
             Marshal.FreeHGlobal(lNamePtr);
         }
 
