@@ -319,8 +319,7 @@ namespace NXT.VB
                 vSensor.setCommunication(lCommunication);
                 vSensor.setPort(vSensorPort);
                 lSensorMap.Add(vSensorPort, vSensor);
-                int lType = vSensor.getSensorType();
-                return vSensor.setSensorType(lType);
+                return vSensor.setSensorType(vSensor.getSensorType());
             }
             return -1;
         }
